@@ -1,7 +1,9 @@
 /* Plain stand-in for avion.dll, the AVION native media engine, which cannot be had here.
  * It renders nothing, opens no window, plays no sound and runs no neural model. It plays
  * files of raw 16x16 RGBA8 frames (1024 bytes each) at 25 fps through the functions that
- * AvionHost and AvionWindow call. All its state lives in the caller's storage. */
+ * AvionHost and AvionWindow call. All its state lives in the caller's storage; a mutex guards
+ * what the window thread and the caller share. */
+#define _POSIX_C_SOURCE 199309L
 #include <assert.h>
 #include <stdalign.h>
 #include <stddef.h>
@@ -9,13 +11,27 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <threads.h>
+#include <time.h>
 
 enum { OK = 0, ERROR_INVALID_ARGUMENT = 1, ERROR_STATE = 3, ERROR_UNSUPPORTED = 4,
-       ERROR_OPEN = 5, ERROR_EMPTY = 8 };
+       ERROR_OPEN = 5, ERROR_REFUSED = 7, ERROR_EMPTY = 8 };
 enum { MODULE_NEURAL = 8, MODULE_TELEMETRY = 32, MODULE_ALL = 63 };
 enum { PLAYBACK_WINDOW = 0, PLAYBACK_HOST = 1, OUTPUT_TEXTURE = 1 };
 enum { DECODER_NONE = 0, DECODER_SOFTWARE = 1, TENSOR_F32 = 1, TENSOR_FOVEA = 0 };
 enum { SIDE = 16, FRAME_BYTES = SIDE * SIDE * 4, FRAME_TIME = 400000, SLOTS = 3 };
+enum { OPENED = 1, STATE, POSITION, SEEK_LANDED, COMMAND, ENDED = 7 };
+enum { END_MEDIA, END_STOPPED };
+enum { EVENTS = 64, POSTED = 16, TEXT = 64 };
+
+typedef struct {
+    uint32_t struct_size, kind;
+    int64_t time, position, duration, latency;
+    uint32_t command_id;
+    int32_t status, paused, muted;
+    float volume, speed;
+    uint32_t width, height, reason, lost;
+} media_event;
 
 typedef struct {
     uint32_t struct_size, modules;
@@ -65,6 +81,7 @@ typedef struct {
 
 static_assert(sizeof(media_config) == 176 && offsetof(media_config, playback) == 100
     && offsetof(media_config, output_width) == 160, "Config");
+static_assert(sizeof(media_event) == 80 && offsetof(media_event, reason) == 72, "Event");
 static_assert(sizeof(media_output_textures) == 80, "OutputTextures");
 static_assert(sizeof(media_output_frame) == 40, "OutputFrame");
 static_assert(sizeof(media_frame_telemetry) == 472
@@ -80,7 +97,31 @@ typedef struct {
     uint32_t sequence, held[SLOTS];
     uint64_t fence;
     uint8_t pixels[FRAME_BYTES];
+    mtx_t lock;
+    int stop;
+    uint32_t first, count, lost, posted_count;
+    media_event events[EVENTS];
+    struct { uint32_t id; char text[TEXT]; } posted[POSTED];
 } engine;
+
+static int64_t monotonic(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return (int64_t)t.tv_sec * 10000000 + t.tv_nsec / 100;
+}
+
+/* Queues an event, or drops it and counts it as lost when the queue is full. */
+static void push(engine *e, media_event event)
+{
+    if (e->count == EVENTS) {
+        e->lost++;
+        return;
+    }
+    event.struct_size = sizeof event;
+    event.time = monotonic();
+    e->events[(e->first + e->count++) % EVENTS] = event;
+}
 
 uint32_t media_api_version(void) { return 17; }
 size_t media_engine_storage_bytes(void) { return sizeof(engine); }
@@ -105,6 +146,7 @@ int media_engine_create(const media_config *config, void *storage, size_t bytes,
     memset(e, 0, sizeof *e);
     e->config = *config;
     e->shown = -1;
+    mtx_init(&e->lock, mtx_plain);
     *out = e;
     return OK;
 }
@@ -117,13 +159,17 @@ int media_engine_open(engine *e, const char *utf8_path)
         if (file) fclose(file);
         return ERROR_OPEN;
     }
+    mtx_lock(&e->lock);
     if (e->file) fclose(e->file);
     e->file = file;
     e->frames = size / FRAME_BYTES;
     e->position = 0;
     e->shown = -1;
-    e->anchored = e->paused = e->ended = e->ready = 0;
+    e->anchored = e->paused = e->ended = e->ready = e->stop = 0;
     e->sequence = 0;
+    push(e, (media_event){ .kind = OPENED, .duration = e->frames * FRAME_TIME,
+        .width = SIDE, .height = SIDE });
+    mtx_unlock(&e->lock);
     return OK;
 }
 
@@ -137,7 +183,11 @@ int media_engine_close(engine *e)
     return OK;
 }
 
-void media_engine_destroy(engine *e) { media_engine_close(e); }
+void media_engine_destroy(engine *e)
+{
+    media_engine_close(e);
+    mtx_destroy(&e->lock);
+}
 
 uint32_t media_query_video_decoder(engine *e) { return e->file ? DECODER_SOFTWARE : DECODER_NONE; }
 
@@ -193,6 +243,72 @@ static int apply(engine *e, const char *text)
 }
 
 int media_engine_command(engine *e, const char *utf8) { return apply(e, utf8); }
+
+int media_engine_post_command(engine *e, const char *utf8, uint32_t command_id)
+{
+    if (strlen(utf8) >= TEXT) return ERROR_INVALID_ARGUMENT;
+    mtx_lock(&e->lock);
+    int status = e->posted_count < POSTED ? OK : ERROR_REFUSED;
+    if (status == OK) {
+        e->posted[e->posted_count].id = command_id;
+        strcpy(e->posted[e->posted_count++].text, utf8);
+    }
+    mtx_unlock(&e->lock);
+    return status;
+}
+
+void media_engine_stop(engine *e)
+{
+    mtx_lock(&e->lock);
+    e->stop = 1;
+    mtx_unlock(&e->lock);
+}
+
+/* Window playback: plays in real time, a turn about every 10 ms, until the end or a stop. */
+int media_engine_run(engine *e)
+{
+    if (e->config.playback != PLAYBACK_WINDOW || !e->file) return ERROR_STATE;
+    int64_t previous = monotonic();
+    for (;;) {
+        mtx_lock(&e->lock);
+        for (uint32_t i = 0; i < e->posted_count; i++) {
+            const char *text = e->posted[i].text;
+            int status = apply(e, text);
+            push(e, (media_event){ .kind = COMMAND, .command_id = e->posted[i].id,
+                .status = status });
+            if (status == OK)
+                push(e, text[0] == 's' ? (media_event){ .kind = SEEK_LANDED, .position = e->position }
+                    : (media_event){ .kind = STATE, .paused = e->paused });
+        }
+        e->posted_count = 0;
+        int64_t now = monotonic();
+        if (!e->paused) e->position += now - previous;
+        previous = now;
+        int shown = e->stop ? -1 : present(e);
+        if (shown > 0) push(e, (media_event){ .kind = POSITION, .position = e->position });
+        if (shown < 0)
+            push(e, (media_event){ .kind = ENDED, .reason = e->stop ? END_STOPPED : END_MEDIA });
+        mtx_unlock(&e->lock);
+        if (shown < 0) return OK;
+        thrd_sleep(&(struct timespec){ .tv_nsec = 10000000 }, NULL);
+    }
+}
+
+int media_engine_poll_event(engine *e, media_event *event)
+{
+    if (event->struct_size != sizeof *event) return ERROR_INVALID_ARGUMENT;
+    mtx_lock(&e->lock);
+    int status = e->count ? OK : ERROR_EMPTY;
+    if (status == OK) {
+        *event = e->events[e->first];
+        event->lost = e->lost;
+        e->lost = 0;
+        e->first = (e->first + 1) % EVENTS;
+        e->count--;
+    }
+    mtx_unlock(&e->lock);
+    return status;
+}
 
 int media_query_frame_telemetry(engine *e, media_frame_telemetry *telemetry)
 {
