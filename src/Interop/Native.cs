@@ -308,7 +308,7 @@ public sealed class AvionHost : IDisposable
         int status = Native.media_engine_step(engine, now100ns);
         if (status == Native.ErrorEmpty) return false;
         Native.Check("media_engine_step", status);
-        while ((long)audioDue <= now100ns) {
+        while (audioDue <= now100ns) {
             Native.media_engine_pump_audio(engine, audio, 480, audioDue);
             audioDue += 100000;
         }
