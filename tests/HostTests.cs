@@ -28,7 +28,7 @@ public class HostTests
         string empty = Write(0);
         foreach (string path in new[] { empty + ".missing", empty }) {
             var error = Assert.Throws<AvionException>(() => host.Open(path));
-            Assert.Equal(5, error.Status);
+            Assert.Equal(Native.ErrorOpen, error.Status);
             Assert.Equal("media_engine_open returned 5", error.Message);
         }
     }
@@ -126,8 +126,8 @@ public class HostTests
         Assert.NotEqual(frame.Index, next.Index);
         Assert.Equal((Frame, 2u), (next.Pts, next.Sequence));
         host.Release(frame.Index, frame.FenceValue);
-        Assert.Equal(3, Assert.Throws<AvionException>(() => host.Release(frame.Index, 0)).Status);
-        Assert.Equal(1, Assert.Throws<AvionException>(() => host.Release(7, 0)).Status);
+        Assert.Equal(Native.ErrorState, Assert.Throws<AvionException>(() => host.Release(frame.Index, 0)).Status);
+        Assert.Equal(Native.ErrorInvalidArgument, Assert.Throws<AvionException>(() => host.Release(7, 0)).Status);
 
         using var plain = new AvionHost();
         plain.Open(Write(1));

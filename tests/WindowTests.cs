@@ -27,11 +27,11 @@ public class WindowTests
         Assert.True(window.Playing);
         Assert.Equal(1u, window.Command("pause"));
         var ack = Next(window, Native.EventKind.Command);
-        Assert.Equal((1u, 0), (ack.CommandId, ack.Status));
+        Assert.Equal((1u, Native.Ok), (ack.CommandId, ack.Status));
         Assert.Equal(1, Next(window, Native.EventKind.State).Paused);
         Assert.Equal(2u, window.Command("jump"));
         ack = Next(window, Native.EventKind.Command);
-        Assert.Equal((2u, 4), (ack.CommandId, ack.Status));
+        Assert.Equal((2u, Native.ErrorUnsupported), (ack.CommandId, ack.Status));
         var clock = Stopwatch.StartNew();
         window.Stop();
         Assert.InRange(clock.ElapsedMilliseconds, 0, 2000);
